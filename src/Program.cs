@@ -1,0 +1,3 @@
+using SupportRunner;
+
+return await SelfTest.Run();
